@@ -73,6 +73,7 @@ namespace yarudora_psp_formatter
 			string out_dir = args[1];
 			string psp_src = args[2];
 			int text_width = int.Parse(args[3]);
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
 			//get letter widths
 			//warning: this is maybe superfragilel
