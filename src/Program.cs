@@ -44,7 +44,7 @@ namespace yarudora_psp_formatter
 				{
 					// The comparison is strict, so a line whose width equals max_len wraps. A word
 					// wider than max_len still goes on a line of its own.
-					if (GetCurWidth(nl + words[i] + " ", widths) < max_len)
+					if (nl.Length == 0 || GetCurWidth(nl + words[i] + " ", widths) < max_len)
 					{
 						nl += words[i] + " ";
 					}
@@ -114,7 +114,7 @@ namespace yarudora_psp_formatter
 			{
 				string[] lines = File.ReadAllLines(file, Encoding.GetEncoding("SJIS"));
 				// The output path mirrors the input tree by replacing the input directory prefix.
-				string out_file = file.Replace(in_dir, out_dir);
+				string out_file = out_dir + file.Substring(in_dir.Length);
 				string out_sub_dir = Path.GetDirectoryName(out_file);
 				if (!string.IsNullOrEmpty(out_sub_dir))
 					Directory.CreateDirectory(out_sub_dir);
@@ -126,8 +126,8 @@ namespace yarudora_psp_formatter
 				{
 					if (lines[i].Length > 0)
 					{
-						//meta line. copy and move on
-						if (lines[i].IndexOf("<") == 0 || lines[i].IndexOf("/") == 0 || (lines[i].IndexOf("#") == 0))
+						//meta line or a line that is only the \n marker. copy and move on
+						if (lines[i].IndexOf("<") == 0 || lines[i].IndexOf("/") == 0 || (lines[i].IndexOf("#") == 0) || lines[i] == "\\n")
 						{
 							if (text.Length > 0)
 							{
@@ -146,11 +146,6 @@ namespace yarudora_psp_formatter
 						}
 						else
 						{
-							//linefeed? just add it on, otherwise we're writing a bunch of breaks
-							if (lines[i] == "\\n")
-							{
-								sr.Write(lines[i].Trim() + "\n");
-							}
 							//normal line. add to char buffer
 							text += lines[i].Trim() + " ";
 						}

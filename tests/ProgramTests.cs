@@ -14,32 +14,32 @@ namespace yarudora_psp_formatter.Tests
 		// the Shift-JIS bytes this way so that only the program itself registers the code pages.
 		const string a_sjis = "\u0082\u00a0";
 
-		// Writes the script's bytes as in/sub/script.txt, runs the program's entry point on it and
-		// checks that out/sub/script.txt holds the expected bytes.
+		// Writes the script's bytes as in/sub/opening.txt, runs the program's entry point on it with
+		// the folders given relative to the current one, as a user types them, and checks that
+		// out/sub/opening.txt holds the expected bytes. The file name holds "in" again.
 		static void AssertFormats(string script, int line_width, string expected)
 		{
 			string root = Directory.CreateTempSubdirectory().FullName;
-			string in_dir = Path.Combine(root, "in");
-			string out_dir = Path.Combine(root, "out");
-			string psp_src = Path.Combine(root, "font.asm");
-			Directory.CreateDirectory(Path.Combine(in_dir, "sub"));
-			File.WriteAllText(psp_src, psp_text);
-			File.WriteAllBytes(Path.Combine(in_dir, "sub", "script.txt"), Encoding.Latin1.GetBytes(script));
+			Directory.SetCurrentDirectory(root);
+			Directory.CreateDirectory(Path.Combine("in", "sub"));
+			File.WriteAllText("font.asm", psp_text);
+			File.WriteAllBytes(Path.Combine("in", "sub", "opening.txt"), Encoding.Latin1.GetBytes(script));
 
-			string[] args = { in_dir, out_dir, psp_src, line_width.ToString() };
+			string[] args = { "in", "out", "font.asm", line_width.ToString() };
 			Assembly.Load("Program").EntryPoint.Invoke(null, new object[] { args });
 
-			Assert.Equal(Encoding.Latin1.GetBytes(expected), File.ReadAllBytes(Path.Combine(out_dir, "sub", "script.txt")));
+			Assert.Equal(Encoding.Latin1.GetBytes(expected), File.ReadAllBytes(Path.Combine("out", "sub", "opening.txt")));
 			Directory.Delete(root, true);
 		}
 
 		[Fact]
 		public void WrapsTextBetweenCopiedMetaAndBlankLines()
 		{
-			// "ab あ " is 36 pixels wide by the table and fits in 40; the next word wraps.
+			// "ab あ " is 36 pixels wide by the table and fits in 40; the next word wraps. A line that
+			// is only the \n marker is copied after the text buffered before it.
 			AssertFormats(
-				"<scene 1>\nab " + a_sjis + "\naa\n# note\n\naaa\n/end\n", 40,
-				"<scene 1>\nab " + a_sjis + "\\n\naa\n# note\n\naaa\n/end\n");
+				"<scene 1>\nab " + a_sjis + "\naa\n# note\n\naaa\n\\n\n/end\n", 40,
+				"<scene 1>\nab " + a_sjis + "\\n\naa\n# note\n\naaa\n\\n\n/end\n");
 		}
 
 		[Fact]
