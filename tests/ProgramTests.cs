@@ -16,7 +16,8 @@ namespace yarudora_psp_formatter.Tests
 
 		// Writes the script's bytes as in/sub/opening.txt, runs the program's entry point on it with
 		// the folders given relative to the current one, as a user types them, and checks that
-		// out/sub/opening.txt holds the expected bytes. The file name holds "in" again.
+		// out/sub/opening.txt holds the expected bytes. The file name holds "in" too, so only the
+		// input folder's prefix may be replaced to make the output path.
 		static void AssertFormats(string script, int line_width, string expected)
 		{
 			string root = Directory.CreateTempSubdirectory().FullName;
