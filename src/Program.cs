@@ -118,7 +118,7 @@ namespace yarudora_psp_formatter
 				string out_sub_dir = Path.GetDirectoryName(out_file);
 				if (!string.IsNullOrEmpty(out_sub_dir))
 					Directory.CreateDirectory(out_sub_dir);
-				StreamWriter sr = new StreamWriter(out_file, false, Encoding.GetEncoding("SJIS"));
+				StreamWriter writer = new StreamWriter(out_file, false, Encoding.GetEncoding("SJIS"));
 
 				bool speaking = false;
 				string text = "";
@@ -139,10 +139,10 @@ namespace yarudora_psp_formatter
 									text = "\n" + text;
 
 								string new_text = Format(text, text_width, widths);
-								sr.Write(new_text + "\n");
+								writer.Write(new_text + "\n");
 								text = "";
 							}
-							sr.Write(lines[i] + "\n");
+							writer.Write(lines[i] + "\n");
 						}
 						else
 						{
@@ -159,10 +159,10 @@ namespace yarudora_psp_formatter
 								text = "\n" + text;
 
 							string new_text = Format(text, text_width, widths);
-							sr.Write(new_text + "\n");
+							writer.Write(new_text + "\n");
 							text = "";
 						}
-						sr.Write(lines[i] + "\n");
+						writer.Write(lines[i] + "\n");
 					}
 
 
@@ -180,11 +180,11 @@ namespace yarudora_psp_formatter
 				if (text.Length > 0)
 				{
 					string new_text = Format(text, text_width, widths);
-					sr.Write(new_text + "\n");
+					writer.Write(new_text + "\n");
 					text = "";
 				}
 
-				sr.Close();
+				writer.Close();
 			}
 
 
